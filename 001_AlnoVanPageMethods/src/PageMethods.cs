@@ -71,4 +71,74 @@ namespace AlnoVan.PageMethods
   public class ParamRequiredAttribute : Attribute
   {
   }
+
+  /// <summary>
+  /// Marks a code-behind method as a page method. An argument of true makes it the page's default
+  /// method, whose links carry no method name.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method, AllowMultiple=false)]
+  public class PageMethodAttribute : Attribute
+  {
+    public PageMethodAttribute()
+    {
+    }
+
+    public PageMethodAttribute(bool isDefault)
+    {
+      IsDefault = isDefault;
+    }
+
+    public bool IsDefault { get; private set; }
+  }
+
+  /// <summary>
+  /// Gives a page method's links the form of an address in which {name} placeholders stand for
+  /// the parameters of that name, such as "~/Products/{id}.aspx".
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method, AllowMultiple=false)]
+  public class UrlFormatAttribute : Attribute
+  {
+    public UrlFormatAttribute(string format)
+    {
+      Format = format;
+    }
+
+    public string Format { get; private set; }
+  }
+
+  /// <summary>
+  /// The format, in the invariant culture, in which the parameter's value is written to links.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Parameter, AllowMultiple=false)]
+  public class ParamFormatAttribute : Attribute
+  {
+    public ParamFormatAttribute(string format)
+    {
+      Format = format;
+    }
+
+    public string Format { get; private set; }
+  }
+
+  /// <summary>
+  /// The query string key under which the parameter travels, in place of its name.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Parameter, AllowMultiple=false)]
+  public class ParamNameAttribute : Attribute
+  {
+    public ParamNameAttribute(string name)
+    {
+      Name = name;
+    }
+
+    public string Name { get; private set; }
+  }
+
+  /// <summary>
+  /// The parameter's value becomes the link's anchor (#value) instead of a query string value.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Parameter, AllowMultiple=false)]
+  public class AnchorAttribute : Attribute
+  {
+  }
 }

@@ -91,6 +91,17 @@ namespace AlnoVan.PageMethods.Addin
             _HasChanges = true;
         }
         
+        /// <summary>
+        /// The pages read from the file, less those removed since.
+        /// </summary>
+        public IEnumerable<Page> PreviousPages
+        {
+            get
+            {
+                return _PreviousPages.Values;
+            }
+        }
+
         public bool ContainsUrl(string url)
         {
             return _Pages.ContainsKey(url);

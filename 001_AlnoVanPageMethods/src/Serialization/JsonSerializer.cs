@@ -139,8 +139,8 @@ namespace AlnoVan.PageMethods.Serialization
         if (o is IDictionary)
         {
           // The parents list is created at the first container and shared with everything below
-          // it. Each container is recorded before its members are written, and meeting a recorded
-          // instance again throws PageMethodsException.
+          // it. Each container is recorded while its members are written, and meeting a recorded
+          // instance again, inside itself, throws PageMethodsException.
           if (parents == null)
           {
             parents = new ArrayList();
@@ -151,6 +151,7 @@ namespace AlnoVan.PageMethods.Serialization
           }
           parents.Add(o);
           SerializeDictionary((IDictionary) o, stringBuilder, parents);
+          parents.Remove(o);
         }
         else if (o is IEnumerable)
         {
@@ -164,6 +165,7 @@ namespace AlnoVan.PageMethods.Serialization
           }
           parents.Add(o);
           SerializeEnumerable((IEnumerable) o, stringBuilder, parents);
+          parents.Remove(o);
         }
         else if (o is DateTime)
         {
@@ -187,19 +189,21 @@ namespace AlnoVan.PageMethods.Serialization
           }
           parents.Add(o);
           SerializeCustomObject(o, stringBuilder, parents);
+          parents.Remove(o);
         }
       }
     }
 
     /// <summary>
-    /// Escapes carriage return, line feed, tab and double quote only. For example, a"b becomes
-    /// a\"b, and a line break becomes the two characters \n.
+    /// Escapes backslash (first, so the escapes added after it stay single), carriage return,
+    /// line feed, tab and double quote. For example, a"b becomes a\"b, and a line break becomes the
+    /// two characters \n.
     /// </summary>
     internal static string QuoteString(string s)
     {
+      s = s.Replace("\\", @"\\");
       s = s.Replace("\r", @"\r");
       s = s.Replace("\n", @"\n");
-      s = s.Replace("\t", @"\t");
       s = s.Replace("\t", @"\t");
       s = s.Replace("\"", @"\""");
       return s;

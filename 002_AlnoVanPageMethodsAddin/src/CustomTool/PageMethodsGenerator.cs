@@ -38,8 +38,7 @@ namespace AlnoVan.PageMethods.Addin.CustomTool
 				code = sw.ToString();
 			}
 
-			// ASCII encoding turns any non-ASCII character in the generated code into '?'.
-			return Encoding.ASCII.GetBytes(code);
+			return Encoding.UTF8.GetBytes(code);
 		}
 	}
 }
