@@ -109,15 +109,10 @@ namespace AlnoVan.PageMethods.Addin
 			try
 			{
 				PageList.Page page = new PageList.Page(url);
-				FileCodeModel codeModel = null;
 
 				AddFile(page, item);
 				foreach (ProjectItem codeBehind in item.ProjectItems)
-				{
 					AddFile(page, codeBehind);
-					if (codeModel == null)
-						codeModel = codeBehind.FileCodeModel;
-				}
 
 				if (existing != null && SameFiles(existing, page))
 				{
@@ -125,8 +120,12 @@ namespace AlnoVan.PageMethods.Addin
 					return;
 				}
 
-				if (codeModel != null)
-					FindPageMethods(codeModel.CodeElements, page);
+				foreach (ProjectItem codeBehind in item.ProjectItems)
+				{
+					FileCodeModel codeModel = codeBehind.FileCodeModel;
+					if (codeModel != null)
+						FindPageMethods(codeModel.CodeElements, page);
+				}
 
 				Utils.OutputMessage(_applicationObject, string.Format("{0}: {1} page method(s){2}", url, page.Methods.Count, Environment.NewLine));
 

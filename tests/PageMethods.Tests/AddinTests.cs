@@ -67,6 +67,7 @@ namespace PageMethods.Tests
         "[PageMethod, UrlFormat(@\"~/a/{id}\")] public void Other(int id) { }\npublic void Plain() { } }");
       Page("/Excluded/B.aspx", "public partial class B : System.Web.UI.Page { [PageMethod] public void Go() { } }");
       Page("/Sub/C.aspx", "public partial class C : System.Web.UI.Page { public void Go() { } }");
+      Page("/D.aspx", "public partial class D : System.Web.UI.Page { [PageMethod] public void Go() { } }");
       Studio studio = Connect(ext_ConnectMode.ext_cm_CommandLine);
 
       studio.Build();
@@ -79,10 +80,9 @@ namespace PageMethods.Tests
       XmlDocument doc = new XmlDocument();
       doc.Load(_pageList);
       Assert.Equal("MyPageMethods", doc.SelectSingleNode("/Pages/Settings/@baseNamespace").Value);
-      Assert.Equal("/A.aspx", doc.SelectSingleNode("/Pages/Page/@url").Value);
-      Assert.Equal(1, doc.SelectNodes("/Pages/Page").Count);
+      Assert.Equal(new[] { "/A.aspx", "/D.aspx" }, doc.SelectNodes("/Pages/Page/@url").Cast<XmlNode>().Select(n => n.Value));
       Assert.Equal("<summary>Page A</summary>", doc.SelectSingleNode("/Pages/Page/@docComment").Value);
-      Assert.Equal(new[] { "A.aspx", "A.aspx.cs" }, doc.SelectNodes("//File/@name").Cast<XmlNode>().Select(n => n.Value));
+      Assert.Equal(new[] { "A.aspx", "A.aspx.cs" }, doc.SelectNodes("/Pages/Page[1]//File/@name").Cast<XmlNode>().Select(n => n.Value));
       XmlNode show = doc.SelectSingleNode("//Method[@name='Show']");
       Assert.Equal("<summary>Shows</summary>", show.Attributes["docComment"].Value);
       Assert.Equal("true", show.SelectSingleNode("Attributes/Attribute[@name='AlnoVan.PageMethods.PageMethodAttribute']/Argument/@value").Value);
@@ -99,7 +99,13 @@ namespace PageMethods.Tests
       Assert.Contains("Kept", File.ReadAllText(_pageList));
       Assert.Contains("PageList.xml is up to date.", studio.Output.ToString());
 
-      // A page that no longer declares page methods drops out.
+      // A page that the site no longer holds drops out, as does one that no longer declares page methods.
+      File.Delete(Path.Combine(_site, "D.aspx"));
+      File.Delete(Path.Combine(_site, "D.aspx.cs"));
+      studio.Build();
+      doc.Load(_pageList);
+      Assert.Equal("/A.aspx", doc.SelectSingleNode("/Pages/Page/@url").Value);
+      Assert.Equal(1, doc.SelectNodes("/Pages/Page").Count);
       Page("/A.aspx", "public partial class A : System.Web.UI.Page { public void Show() { } }");
       File.SetLastWriteTime(Path.Combine(_site, "A.aspx.cs"), DateTime.Now.AddMinutes(1));
       studio.Build();
