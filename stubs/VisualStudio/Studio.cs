@@ -15,7 +15,6 @@ using AlnoVan.PageMethods.Addin.CustomTool;
 using EnvDTE;
 using EnvDTE80;
 using Extensibility;
-using Microsoft.VisualStudio.OLE.Interop;
 
 namespace VisualStudio
 {
