@@ -346,6 +346,12 @@ namespace AlnoVan.PageMethods
                     var = new CodeVariableReferenceExpression("url");
                 }
 
+                // With a url format, the formatted url from the engine takes PageUrl's place, less
+                // its leading "~".
+                CodeExpression postUrl = pageUrl;
+                if (!string.IsNullOrEmpty(urlFormat))
+                    postUrl = new CodeMethodInvokeExpression(var, "TrimStart", new CodePrimitiveExpression('~'));
+
                 var appPath = new CodePropertyReferenceExpression(new CodePropertyReferenceExpression(pgCtrol, "Request"), "ApplicationPath");
 
                 var appPathCondition =
@@ -356,11 +362,11 @@ namespace AlnoVan.PageMethods
                             new CodePrimitiveExpression("/")),
                         new CodeStatement[]
                         {
-                            new CodeAssignStatement(var, pageUrl),
+                            new CodeAssignStatement(var, postUrl),
                         },
                         new CodeStatement[]
                         {
-                            new CodeAssignStatement(var, new CodeMethodInvokeExpression(_StringConcat, appPath, pageUrl)),
+                            new CodeAssignStatement(var, new CodeMethodInvokeExpression(_StringConcat, appPath, postUrl)),
                         });
 
                 // An empty BaseUrl falls back to the request's application path. A root
@@ -377,7 +383,7 @@ namespace AlnoVan.PageMethods
                         },
                         new CodeStatement[]
                         {
-                            new CodeAssignStatement(var, new CodeMethodInvokeExpression(_StringConcat, fBaseUrl, pageUrl))
+                            new CodeAssignStatement(var, new CodeMethodInvokeExpression(_StringConcat, fBaseUrl, postUrl))
                         }));
 
                 // The braces in the script text are doubled because String.Format treats single

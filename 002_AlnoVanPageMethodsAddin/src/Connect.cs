@@ -110,8 +110,8 @@ namespace AlnoVan.PageMethods.Addin
 				if (commandName == GetType().FullName + ".PageMethods" || commandName == (ProgId + "." + COMMAND_PageMethods))
 				{
 					// The command's only action is to show the about dialog modally.
-					FrmAbout dlg = new FrmAbout();
-					dlg.ShowDialog();
+					using (FrmAbout dlg = new FrmAbout())
+						dlg.ShowDialog();
 					handled = true;
 					return;
 				}

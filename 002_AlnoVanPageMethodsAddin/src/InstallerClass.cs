@@ -29,14 +29,14 @@ namespace AlnoVan.PageMethods.Addin
 			dllFilename = Path.Combine(targetDir, @"Addin\PageMethods.Addin.dll");
 
 			// The .Addin file is UTF-16. Only the exact default Assembly element is replaced;
-			// otherwise the file is written back unchanged.
+			// otherwise the shared copy is written unchanged.
 			content = File.ReadAllText(addinFilePath2, Encoding.Unicode);
 			content =
 				content.Replace(
 					@"<Assembly>C:\Program Files\alnoVan\PageMethods for VS 2005\Addin\PageMethods.Addin.dll</Assembly>",
 					@"<Assembly>" + dllFilename + "</Assembly>");
 
-			File.WriteAllText(addinFilePath2, content, Encoding.Unicode);
+			File.WriteAllText(addinFilePath, content, Encoding.Unicode);
 		}
 
 		public override void Uninstall(System.Collections.IDictionary savedState)

@@ -209,8 +209,8 @@ namespace AlnoVan.PageMethods.Addin
 		{
 			if (CanExtend(extenderCATID, extenderName, extendeeObject))
 			{
-				// The extendee is used only to reach the solution. The extended project is always
-				// the first of the active solution projects.
+				// The extended project is the extendee where it is one; otherwise the only active
+				// solution project, and no extender when none or several are selected.
 				var sln = extendeeObject as Solution;
 				if (sln == null)
 				{
@@ -220,7 +220,10 @@ namespace AlnoVan.PageMethods.Addin
 
 				if (sln != null)
 				{
-					var proj = ((Array) sln.DTE.ActiveSolutionProjects).GetValue(0) as Project;
+					var active = (Array) sln.DTE.ActiveSolutionProjects;
+					var proj = extendeeObject as Project ?? (active.Length == 1 ? active.GetValue(0) as Project : null);
+					if (proj == null)
+						return null;
 					var pext = new ProjectExtender();
 
 					pext.Init(proj, cookie, extenderSite);

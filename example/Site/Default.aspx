@@ -8,6 +8,7 @@
     <p>Raw: <%= MyPageMethods.Products.List.Show_Raw(7, "b") %></p>
     <p>Default: <%= MyPageMethods.Default.Index(3) %></p>
     <p>Post: <a href="<%= PostLink %>">Post</a></p>
+    <p>Formatted post: <a href="<%= FormattedPostLink %>">Filter</a></p>
     <p>Json: <%= Server.HtmlEncode(Json) %></p>
   </form>
 </body>

@@ -6,6 +6,7 @@ using AlnoVan.PageMethods.Serialization;
 public partial class _Default : System.Web.UI.Page
 {
   protected string PostLink;
+  protected string FormattedPostLink;
   protected string Json;
 
   /// <summary>
@@ -20,6 +21,7 @@ public partial class _Default : System.Web.UI.Page
   {
     // The post variant registers its client scripts, which must happen before rendering.
     PostLink = MyPageMethods.Products.List.Show_Post(5, "Red", this);
+    FormattedPostLink = MyPageMethods.Products.List.Filter_Post(new DateTime(2026, 12, 13), new int[] { 1, 2 }, "top", this);
 
     Hashtable data = new Hashtable();
     data["path"] = @"C:\dir";

@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using AlnoVan.PageMethods.Addin;
+using EnvDTE;
 using Extensibility;
 using VisualStudio;
 using Xunit;
@@ -166,11 +167,29 @@ namespace PageMethods.Tests
     }
 
     [Fact]
-    public void InstallPointsRegistrationAtTargetDir()
+    public void ExtenderBindsTheProjectItExtends()
     {
+      Studio selected = Connect(ext_ConnectMode.ext_cm_Startup);
+      Studio other = new Studio(Path.Combine(_site, "Other"));
+      object[] extender = selected.Extenders.Values.First(e => (string) e[0] == Studio.CATID_WebSite);
+      IExtenderSite site = (IExtenderSite) Com.Wrap(new Members { ["GetObject"] = (Member) (a => selected.Dte) }, typeof(IExtenderSite));
+
+      ((IProjectExtender) ((IExtenderProvider) extender[2]).GetExtender(Studio.CATID_WebSite, (string) extender[1], other.Project, site, 1)).PageMethodsEnabled = true;
+      Assert.Equal("True", other.Globals.Values[ProjectExtender.PROPERTY_PageMethodsEnabled]);
+      Assert.Empty(selected.Globals.Values);
+      selected.Disconnect();
+    }
+
+    [Fact]
+    public void InstallRegistersAddinOfTargetDirAndUninstallRemovesIt()
+    {
+      string shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Microsoft\MSEnvShared\Addins\PageMethods.Addin");
       Studio.Setup(_site, true);
-      string registration = File.ReadAllText(Path.Combine(_site, @"Addin\PageMethods.Addin"), Encoding.Unicode);
+      string registration = File.ReadAllText(shared, Encoding.Unicode);
       Assert.Contains("<Assembly>" + Path.Combine(_site, @"Addin\PageMethods.Addin.dll") + "</Assembly>", registration);
+
+      Studio.Setup(_site, false);
+      Assert.False(File.Exists(shared));
     }
   }
 }

@@ -41,6 +41,7 @@ namespace PageMethods.Tests
       Assert.Contains("Default: ~/Default.aspx?page=3<", html);
       Assert.Matches(@"Post: <a href=""javascript:(PageMethods_ProcessPost_\w+)\(\)"">[\s\S]*$", html);
       Assert.Contains("PageMethods_ProcessPost('/Products/List.aspx', '?pm=Show&id=5&c=Red');", html);
+      Assert.Contains("PageMethods_ProcessPost('/Products/2026-12-13/List.aspx?pm=Filter&ids=1&ids=2#top', '?pm=Filter&from=2026-12-13&ids=1&ids=2#top');", html);
       Assert.Contains("function PageMethods_ProcessPost(action, data)", html);
       Assert.Contains("Json: {&quot;path&quot;:&quot;C:\\\\dir&quot;", html);
     }
