@@ -183,10 +183,10 @@ namespace AlnoVan.PageMethods
 
             // Transform to query string
 
-            CodeVariableReferenceExpression var = null;
+            CodeVariableReferenceExpression urlVariable = null;
             
             var fBaseUrl = new CodeFieldReferenceExpression(new CodeTypeReferenceExpression(CLASS_PageMethodsSettings), "BaseUrl");
-            var pgCtrol = new CodePropertyReferenceExpression(new CodeArgumentReferenceExpression("pm_Control"), "Page");
+            var controlPage = new CodePropertyReferenceExpression(new CodeArgumentReferenceExpression("pm_Control"), "Page");
             var pageUrl = new CodeFieldReferenceExpression(new CodeTypeReferenceExpression(typeName), "PageUrl");
             var tildePageUrl = new CodeFieldReferenceExpression(new CodeTypeReferenceExpression(typeName), "TildePageUrl");
 
@@ -210,12 +210,12 @@ namespace AlnoVan.PageMethods
             CodeTypeReferenceExpression pageMethodsEngine = new CodeTypeReferenceExpression(typeof(PageMethodsEngine));
             List<CodeExpression> queryStringArgs = new List<CodeExpression>();
 
-            CodeMethodReferenceExpression tranformMethod;
+            CodeMethodReferenceExpression transformMethod;
             // A url format applies only to the Get and Post variants; Raw and GetPostData always
             // use the plain query string so their output stays relative to TildePageUrl.
             if (string.IsNullOrEmpty(urlFormat) || methodType == MethodType.Raw || methodType == MethodType.GetPostData)
             {
-                tranformMethod = new CodeMethodReferenceExpression(pageMethodsEngine, "BuildQueryString");
+                transformMethod = new CodeMethodReferenceExpression(pageMethodsEngine, "BuildQueryString");
                 // A method marked as the page's default contributes no name to the query string,
                 // so its link carries only the parameters.
                 if (!defaultMethod)
@@ -225,12 +225,12 @@ namespace AlnoVan.PageMethods
             {
                 method.Statements.Add(new CodeVariableDeclarationStatement(typeof(String), "url",
                     new CodePropertyReferenceExpression(new CodeTypeReferenceExpression(new CodeTypeReference(typeof(String))), "Empty")));
-                var = new CodeVariableReferenceExpression("url");
+                urlVariable = new CodeVariableReferenceExpression("url");
 
-                tranformMethod = new CodeMethodReferenceExpression(pageMethodsEngine, "BuildQueryStringAndFormattedUrl");
+                transformMethod = new CodeMethodReferenceExpression(pageMethodsEngine, "BuildQueryStringAndFormattedUrl");
                 queryStringArgs.Add(new CodePrimitiveExpression(urlFormat));
                 queryStringArgs.Add(new CodePrimitiveExpression(method.Name));
-                queryStringArgs.Add(new CodeDirectionExpression(FieldDirection.Out, var));
+                queryStringArgs.Add(new CodeDirectionExpression(FieldDirection.Out, urlVariable));
             }
 
             foreach (XmlElement parameter in pageMethod.SelectNodes("Parameters/Parameter"))
@@ -289,7 +289,7 @@ namespace AlnoVan.PageMethods
                 queryStringArgs.Add(param);
             }
 
-            var transformExpression = new CodeMethodInvokeExpression(tranformMethod, queryStringArgs.ToArray());
+            var transformExpression = new CodeMethodInvokeExpression(transformMethod, queryStringArgs.ToArray());
             method.Statements.Add(
                 new CodeVariableDeclarationStatement(typeof(string), "paramData", transformExpression));
 
@@ -297,11 +297,11 @@ namespace AlnoVan.PageMethods
 
             if (methodType == MethodType.Post)
             {
-                var rcs = new CodeMethodReferenceExpression(
-                    new CodePropertyReferenceExpression(pgCtrol, "ClientScript"),
+                var registerClientScriptBlock = new CodeMethodReferenceExpression(
+                    new CodePropertyReferenceExpression(controlPage, "ClientScript"),
                     "RegisterClientScriptBlock");
 
-                var controlType = new CodeMethodInvokeExpression(pgCtrol, "GetType");
+                var controlType = new CodeMethodInvokeExpression(controlPage, "GetType");
 
                 // A fresh id per call keeps each generated script function and its registration
                 // key distinct, so two post links on one page do not overwrite each other.
@@ -331,7 +331,7 @@ namespace AlnoVan.PageMethods
                 // The shared helper script is registered under one fixed key, so it is emitted
                 // once per page however many post links are built.
                 method.Statements.Add(
-                    new CodeMethodInvokeExpression(rcs,
+                    new CodeMethodInvokeExpression(registerClientScriptBlock,
                         controlType,
                         new CodePrimitiveExpression("ProcessPost"),
                         new CodeFieldReferenceExpression(new CodeTypeReferenceExpression(typeof(Constants)), "ProcessPostClientScript"),
@@ -340,19 +340,19 @@ namespace AlnoVan.PageMethods
 
                 // Post needs a url even without a format; when the formatted branch has not
                 // declared one, it is declared here unassigned and filled by the branches below.
-                if (var == null)
+                if (urlVariable == null)
                 {
                     method.Statements.Add(new CodeVariableDeclarationStatement(typeof(String), "url"));
-                    var = new CodeVariableReferenceExpression("url");
+                    urlVariable = new CodeVariableReferenceExpression("url");
                 }
 
                 // With a url format, the formatted url from the engine takes PageUrl's place, less
                 // its leading "~".
                 CodeExpression postUrl = pageUrl;
                 if (!string.IsNullOrEmpty(urlFormat))
-                    postUrl = new CodeMethodInvokeExpression(var, "TrimStart", new CodePrimitiveExpression('~'));
+                    postUrl = new CodeMethodInvokeExpression(urlVariable, "TrimStart", new CodePrimitiveExpression('~'));
 
-                var appPath = new CodePropertyReferenceExpression(new CodePropertyReferenceExpression(pgCtrol, "Request"), "ApplicationPath");
+                var appPath = new CodePropertyReferenceExpression(new CodePropertyReferenceExpression(controlPage, "Request"), "ApplicationPath");
 
                 var appPathCondition =
                     new CodeConditionStatement(
@@ -362,11 +362,11 @@ namespace AlnoVan.PageMethods
                             new CodePrimitiveExpression("/")),
                         new CodeStatement[]
                         {
-                            new CodeAssignStatement(var, postUrl),
+                            new CodeAssignStatement(urlVariable, postUrl),
                         },
                         new CodeStatement[]
                         {
-                            new CodeAssignStatement(var, new CodeMethodInvokeExpression(_StringConcat, appPath, postUrl)),
+                            new CodeAssignStatement(urlVariable, new CodeMethodInvokeExpression(_StringConcat, appPath, postUrl)),
                         });
 
                 // An empty BaseUrl falls back to the request's application path. A root
@@ -383,7 +383,7 @@ namespace AlnoVan.PageMethods
                         },
                         new CodeStatement[]
                         {
-                            new CodeAssignStatement(var, new CodeMethodInvokeExpression(_StringConcat, fBaseUrl, postUrl))
+                            new CodeAssignStatement(urlVariable, new CodeMethodInvokeExpression(_StringConcat, fBaseUrl, postUrl))
                         }));
 
                 // The braces in the script text are doubled because String.Format treats single
@@ -404,11 +404,11 @@ namespace AlnoVan.PageMethods
                                 new CodeArrayCreateExpression(
                                     typeof(Object),
                                     new CodeVariableReferenceExpression("clientFunction"),
-                                    var,
+                                    urlVariable,
                                     new CodeVariableReferenceExpression("paramData")));
 
                 method.Statements.Add(
-                    new CodeMethodInvokeExpression(rcs,
+                    new CodeMethodInvokeExpression(registerClientScriptBlock,
                         controlType,
                         new CodeMethodInvokeExpression(_StringConcat,
                             new CodePrimitiveExpression("ProcessPost_"),
@@ -453,22 +453,22 @@ namespace AlnoVan.PageMethods
                             new CodeMethodInvokeExpression(
                                 _StringIsNullOrEmpty, fBaseUrl),
                             new CodeStatement[] {
-                                new CodeMethodReturnStatement(var) },
+                                new CodeMethodReturnStatement(urlVariable) },
                             new CodeStatement[] {
                                 new CodeConditionStatement(
                                     new CodeMethodInvokeExpression(
-                                        var,
+                                        urlVariable,
                                         "StartsWith", new CodePrimitiveExpression("~/")),
                                     new CodeStatement[] {
                                         new CodeAssignStatement(
-                                            var,
+                                            urlVariable,
                                             new CodeMethodInvokeExpression(
-                                                var,
+                                                urlVariable,
                                                 "Substring", new CodePrimitiveExpression(1))) }),
                                 new CodeMethodReturnStatement(
                                     new CodeMethodInvokeExpression(
                                         _StringConcat, fBaseUrl,
-                                        var)) }));
+                                        urlVariable)) }));
                     }
                     break;
 
