@@ -25,12 +25,12 @@ namespace AlnoVan.PageMethods.Addin
 
 			// TargetDir must be passed in the installer context. Without it, Path.Combine throws.
 			var targetDir = Context.Parameters["TargetDir"];
-			var addinFilePath2 = Path.Combine(targetDir, @"Addin\PageMethods.Addin");
+			var sourceAddinFilePath = Path.Combine(targetDir, @"Addin\PageMethods.Addin");
 			dllFilename = Path.Combine(targetDir, @"Addin\PageMethods.Addin.dll");
 
 			// The .Addin file is UTF-16. Only the exact default Assembly element is replaced;
 			// otherwise the shared copy is written unchanged.
-			content = File.ReadAllText(addinFilePath2, Encoding.Unicode);
+			content = File.ReadAllText(sourceAddinFilePath, Encoding.Unicode);
 			content =
 				content.Replace(
 					@"<Assembly>C:\Program Files\alnoVan\PageMethods for VS 2005\Addin\PageMethods.Addin.dll</Assembly>",

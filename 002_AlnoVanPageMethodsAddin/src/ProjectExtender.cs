@@ -224,11 +224,11 @@ namespace AlnoVan.PageMethods.Addin
 					var proj = extendeeObject as Project ?? (active.Length == 1 ? active.GetValue(0) as Project : null);
 					if (proj == null)
 						return null;
-					var pext = new ProjectExtender();
+					var extender = new ProjectExtender();
 
-					pext.Init(proj, cookie, extenderSite);
+					extender.Init(proj, cookie, extenderSite);
 
-					return pext;
+					return extender;
 				}
 			}
 
