@@ -87,8 +87,8 @@ namespace AlnoVan.PageMethods.Addin
 			{
 				if (commandName == GetType().FullName + ".PageMethods" || commandName == (ProgId + "." + COMMAND_PageMethods))
 				{
-					status = (vsCommandStatus) (vsCommandStatus.vsCommandStatusSupported |
-					                            vsCommandStatus.vsCommandStatusEnabled);
+					status = vsCommandStatus.vsCommandStatusSupported |
+					         vsCommandStatus.vsCommandStatusEnabled;
 					return;
 				}
 			}

@@ -196,12 +196,10 @@ namespace AlnoVan.PageMethods.Addin
 		public bool CanExtend(string extenderCATID, string extenderName, object extendeeObject)
 		{
 			// Names and CATIDs are compared case-insensitively.
-			var result = extenderName.ToUpper() == ProjectExtensionName.ToUpper() &&
-			             (extenderCATID.ToUpper() == CATID_CSharpProject.ToUpper() ||
-			              extenderCATID.ToUpper() == CATID_VBProject.ToUpper() ||
-			              extenderCATID.ToUpper() == CATID_WebSite.ToUpper());
-
-			return result;
+			return extenderName.ToUpper() == ProjectExtensionName.ToUpper() &&
+			       (extenderCATID.ToUpper() == CATID_CSharpProject.ToUpper() ||
+			        extenderCATID.ToUpper() == CATID_VBProject.ToUpper() ||
+			        extenderCATID.ToUpper() == CATID_WebSite.ToUpper());
 		}
 
 		public object GetExtender(string extenderCATID, string extenderName, object extendeeObject, IExtenderSite extenderSite,

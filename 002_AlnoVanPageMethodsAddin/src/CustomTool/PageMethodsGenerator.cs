@@ -22,8 +22,6 @@ namespace AlnoVan.PageMethods.Addin.CustomTool
 
 		protected override byte[] GenerateCode(string inputFileName, string inputFileContent)
 		{
-			string code;
-
 			var doc = new XmlDocument();
 			doc.XmlResolver = null;
 			// Malformed input XML throws from LoadXml.
@@ -35,10 +33,8 @@ namespace AlnoVan.PageMethods.Addin.CustomTool
 			{
 				CodeProvider.GenerateCodeFromCompileUnit(unit, sw, null);
 
-				code = sw.ToString();
+				return Encoding.UTF8.GetBytes(sw.ToString());
 			}
-
-			return Encoding.UTF8.GetBytes(code);
 		}
 	}
 }
