@@ -33,7 +33,7 @@ namespace AlnoVan.PageMethods
 
             _GeneratedCodeAttribute = new CodeAttributeDeclaration(
                 typeof(GeneratedCodeAttribute).FullName,
-                new CodeAttributeArgument(new CodePrimitiveExpression("PageMethodsGenerator")),
+                new CodeAttributeArgument(new CodePrimitiveExpression(Constants.CUSTOMTOOL_PageMethodsGenerator)),
                 new CodeAttributeArgument(new CodePrimitiveExpression(Assembly.GetExecutingAssembly().GetName().Version.ToString())));
 
             _StringIsNullOrEmpty = new CodeMethodReferenceExpression(new CodeTypeReferenceExpression(typeof(string)), "IsNullOrEmpty");

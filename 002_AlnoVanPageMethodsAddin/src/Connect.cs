@@ -85,7 +85,7 @@ namespace AlnoVan.PageMethods.Addin
 			// leave status unchanged.
 			if (neededText == vsCommandStatusTextWanted.vsCommandStatusTextWantedNone)
 			{
-				if (commandName == GetType().FullName + ".PageMethods" || commandName == (ProgId + "." + COMMAND_PageMethods))
+				if (commandName == GetType().FullName + "." + COMMAND_PageMethods || commandName == (ProgId + "." + COMMAND_PageMethods))
 				{
 					status = vsCommandStatus.vsCommandStatusSupported |
 					         vsCommandStatus.vsCommandStatusEnabled;
@@ -107,7 +107,7 @@ namespace AlnoVan.PageMethods.Addin
 			handled = false;
 			if (executeOption == vsCommandExecOption.vsCommandExecOptionDoDefault)
 			{
-				if (commandName == GetType().FullName + ".PageMethods" || commandName == (ProgId + "." + COMMAND_PageMethods))
+				if (commandName == GetType().FullName + "." + COMMAND_PageMethods || commandName == (ProgId + "." + COMMAND_PageMethods))
 				{
 					// The command's only action is to show the about dialog modally.
 					using (FrmAbout dlg = new FrmAbout())
@@ -263,7 +263,7 @@ namespace AlnoVan.PageMethods.Addin
 		{
 			foreach (Command command in _applicationObject.Commands)
 			{
-				if (command.Name == (GetType().FullName + ".PageMethods") || command.Name == (ProgId + "." + COMMAND_PageMethods))
+				if (command.Name == (GetType().FullName + "." + COMMAND_PageMethods) || command.Name == (ProgId + "." + COMMAND_PageMethods))
 				{
 					// A command that fails to delete is skipped, so the remaining matches are
 					// still removed.

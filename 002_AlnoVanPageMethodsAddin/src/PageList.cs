@@ -14,7 +14,7 @@ namespace AlnoVan.PageMethods.Addin
         /// <summary>
         /// This default applies only until a Settings element is read from the file.
         /// </summary>
-        private string _BaseNamespace = "MyPageMethods";
+        private string _BaseNamespace = Constants.NAMESPACE_DefaultBase;
         
         private string _BaseUrl;
         private bool _HasChanges;
