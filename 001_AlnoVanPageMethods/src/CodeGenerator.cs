@@ -370,7 +370,7 @@ namespace AlnoVan.PageMethods
                         });
 
                 // An empty BaseUrl falls back to the request's application path. A root
-                // application ("/") uses PageUrl as is, because concatenating would give a doubled
+                // application ("/") uses the url as is, because concatenating would give a doubled
                 // slash such as "//Default.aspx"; "/app" gives "/app/Default.aspx".
                 method.Statements.Add(
                     new CodeConditionStatement(
